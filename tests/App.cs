@@ -26,6 +26,7 @@ namespace ObsaVan.Tests
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
         public static readonly Type Program = Assembly.Load("ObsaVan").GetType("ObsaVan.Program");
         public static readonly string Data = Path.Combine(Path.GetTempPath(), "obsavan-" + Guid.NewGuid());
+        public static readonly string StateFile = Path.Combine(Data, "push.json");
         public static Thread UiThread;
         public static Form Window;
 
@@ -48,6 +49,11 @@ namespace ObsaVan.Tests
                 return windows.Keys.Cast<IntPtr>().Select(Control.FromHandle).OfType<Form>()
                     .Where(f => f.GetType().Name == type).Distinct().ToArray();
         }
+
+        public static NotifyIcon TrayIcon => Get<NotifyIcon>(Window, "icon");
+
+        // NotifyIcon's OnMouseClick is private in Mono: this is the user's click on the tray icon.
+        public static void ClickIcon(MouseButtons button) => Call(TrayIcon, "OnMouseClick", new MouseEventArgs(button, 1, 0, 0, 0));
 
         public static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, Any).GetValue(o);
 

@@ -19,28 +19,26 @@ namespace ObsaVan.Tests
     [TestCaseOrderer("ObsaVan.Tests.ByName", "Tray")]
     public class TrayTests : IClassFixture<TrayStarted>
     {
-        static NotifyIcon Icon => Get<NotifyIcon>(Window, "icon");
-
         [Fact]
         public void Job02_TrayStartShowsNoWindowUntilAsked()
         {
             Ui(() => { });
             Assert.False(Window.Visible);
-            Assert.True(Icon.Visible);
+            Assert.True(TrayIcon.Visible);
             Assert.Null(Get<WebView2>(Window, "web").CoreWebView2);
             Assert.Empty(Forms("MessageBoxForm"));
-            Window.BeginInvoke(new Action(() => Call(Icon, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0))));
+            Window.BeginInvoke(new Action(() => ClickIcon(MouseButtons.Left)));
             Until(() => Window.Visible && Forms("MessageBoxForm").Length == 1);
         }
 
         [Fact]
         public void Job11_NoRuntimeTellsAndQuits()
         {
-            Window.BeginInvoke(new Action(() => Icon.ContextMenuStrip.Items[0].PerformClick()));
+            Window.BeginInvoke(new Action(() => TrayIcon.ContextMenuStrip.Items[0].PerformClick()));
             Until(() => Forms("MessageBoxForm").Length == 1);
             var box = Forms("MessageBoxForm")[0];
             Assert.StartsWith("Нужен компонент Microsoft Edge WebView2", Get<string>(box, "msgbox_text"));
-            var icon = Icon;
+            var icon = TrayIcon;
             box.Invoke(new Action(box.Close));
             Assert.True(UiThread.Join(10000));
             Assert.False(icon.Visible);

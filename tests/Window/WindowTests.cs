@@ -58,7 +58,7 @@ namespace ObsaVan.Tests
         public Started()
         {
             Directory.CreateDirectory(Data);
-            File.WriteAllText(Path.Combine(Data, "push.json"), "{\"Auth\":\"old\",\"Since\":7}");
+            File.WriteAllText(StateFile, "{\"Auth\":\"old\",\"Since\":7}");
             Environment.SetEnvironmentVariable("SYBEVIK_API", $"http://127.0.0.1:{Api.Port}/");
             Start();
             First = Api.Next();
@@ -72,8 +72,7 @@ namespace ObsaVan.Tests
         static Api Api => Started.Api;
         static WebView2 Web => Get<WebView2>(Window, "web");
         static CoreWebView2 Core => Web.CoreWebView2;
-        static NotifyIcon Icon => Get<NotifyIcon>(Window, "icon");
-        static string Stored => File.ReadAllText(Path.Combine(Data, "push.json"));
+        static string Stored => File.ReadAllText(StateFile);
 
         static string Balloon() => Ui(() =>
             Forms("BalloonWindow").Select(b => Get<string>(b, "title") + "|" + b.Text).LastOrDefault());
@@ -113,12 +112,12 @@ namespace ObsaVan.Tests
         public void Job04_TrayIconShowsWindow()
         {
             Ui(Window.Hide);
-            Ui(() => Call(Icon, "OnMouseClick", new MouseEventArgs(MouseButtons.Right, 1, 0, 0, 0)));
+            Ui(() => ClickIcon(MouseButtons.Right));
             Assert.False(Window.Visible);
-            Ui(() => Call(Icon, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
+            Ui(() => ClickIcon(MouseButtons.Left));
             Assert.True(Window.Visible);
             Ui(Window.Hide);
-            Ui(() => Icon.ContextMenuStrip.Items[0].PerformClick());
+            Ui(() => TrayIcon.ContextMenuStrip.Items[0].PerformClick());
             Assert.True(Window.Visible);
         }
 
@@ -197,7 +196,7 @@ namespace ObsaVan.Tests
         public void Job08_BalloonClickOpensFeed()
         {
             Ui(Window.Hide);
-            Ui(() => Call(Icon, "OnBalloonTipClicked", EventArgs.Empty));
+            Ui(() => Call(TrayIcon, "OnBalloonTipClicked", EventArgs.Empty));
             Assert.True(Window.Visible);
             Assert.Contains("getElementById('mFeed')", Core.LastScript);
         }
@@ -238,19 +237,18 @@ namespace ObsaVan.Tests
         {
             Assert.Equal("old", Started.First.GetProperty("pw").GetString());
             Assert.Equal(7, Started.First.GetProperty("since").GetInt64());
-            var file = Path.Combine(Data, "push.json");
             var state = Call(Program, "LoadState");
-            File.WriteAllText(file, "{\"Auth\":");
+            File.WriteAllText(StateFile, "{\"Auth\":");
             Assert.Equal("{\"Auth\":\"\",\"Since\":null,\"Hinted\":false}", JsonSerializer.Serialize(Call(Program, "LoadState")));
-            File.Delete(file);
-            Directory.CreateDirectory(file);
+            File.Delete(StateFile);
+            Directory.CreateDirectory(StateFile);
             Call(Program, "Save", state);
         }
 
         [Fact]
         public void Last_ExitQuitsAndTakesIconAway()
         {
-            var icon = Icon;
+            var icon = TrayIcon;
             Ui(() => icon.ContextMenuStrip.Items[1].PerformClick());
             Assert.True(UiThread.Join(10000));
             Assert.False(icon.Visible);
