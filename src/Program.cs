@@ -120,7 +120,7 @@ namespace ObsaVan
                 icon.BalloonTipClicked += (_, _) => { ShowWindow(); OpenFeed(); };
 
                 // Повторный запуск будит уже работающий экземпляр
-                ThreadPool.RegisterWaitForSingleObject(show, (_, _) => BeginInvoke(new Action(ShowWindow)), null, -1, false);
+                ThreadPool.RegisterWaitForSingleObject(show, (_, _) => BeginInvoke(new Action(ShowWindow)), null, Timeout.Infinite, false);
 
                 // The polling flag keeps ticks from overlapping a poll that outlasts the interval.
                 timer.Tick += async (_, _) => await Poll();
