@@ -288,8 +288,7 @@ namespace ObsaVan
                         return;
                     }
                     if (!r.IsSuccessStatusCode) return;
-                    var body = await r.Content.ReadAsStringAsync();
-                    using var d = JsonDocument.Parse(body);
+                    using var d = JsonDocument.Parse(await r.Content.ReadAsStringAsync());
                     if (auth != st.Auth) return; // смена юзера во время опроса
                     // The cursor is saved before the balloons are shown. A missing "n" throws,
                     // leaving the state unchanged.
@@ -298,9 +297,7 @@ namespace ObsaVan
                     if (d.RootElement.TryGetProperty("items", out var items))
                         foreach (var it in items.EnumerateArray())
                         {
-                            var ttl = it.GetProperty("title").GetString();
-                            var txt = it.GetProperty("body").GetString();
-                            icon.ShowBalloonTip(10000, ttl, txt, ToolTipIcon.None);
+                            icon.ShowBalloonTip(10000, it.GetProperty("title").GetString(), it.GetProperty("body").GetString(), ToolTipIcon.None);
                             // Balloons are 1.5 s apart, and polling stays blocked the whole time:
                             // 5 items hold it for 7.5 s.
                             await Task.Delay(1500);
