@@ -94,7 +94,7 @@ namespace ObsaVan
             readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(20) };
             PushState st = LoadState();
             bool quitting, polling;
-            bool webReady;
+            bool webStarted;
             readonly bool startHidden;
 
             public MainForm(bool tray, EventWaitHandle show)
@@ -198,8 +198,8 @@ namespace ObsaVan
             {
                 // Shown, SetVisibleCore and ShowWindow can all call this. The flag is set before
                 // the first await, so a second call during startup returns.
-                if (webReady || web.CoreWebView2 is not null) return;
-                webReady = true;
+                if (webStarted || web.CoreWebView2 is not null) return;
+                webStarted = true;
                 try
                 {
                     // Sharing the data folder keeps the browser profile, and with it the login,
