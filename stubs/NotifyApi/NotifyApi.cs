@@ -18,6 +18,7 @@ namespace NotifyApi
         readonly HttpListener listener = new();
         readonly List<(string Title, string Body)> items = new();
         readonly string password;
+        static readonly (int, string) BadRequest = (400, "{\"error\":\"bad request\"}");
 
         public NotifyServer(int port, string password)
         {
@@ -57,7 +58,7 @@ namespace NotifyApi
                 var r = doc.RootElement;
                 if (!r.TryGetProperty("pw", out var pw) || pw.GetString() != password) return (403, "{\"error\":\"forbidden\"}");
                 if (r.GetProperty("action").GetString() != "admin" || r.GetProperty("scope").GetString() != "notif")
-                    return (400, "{\"error\":\"bad request\"}");
+                    return BadRequest;
                 lock (items)
                 {
                     var since = r.TryGetProperty("since", out var s) ? s.GetInt64() : items.Count;
@@ -65,7 +66,7 @@ namespace NotifyApi
                     return (200, JsonSerializer.Serialize(new { n = items.Count, items = news }));
                 }
             }
-            catch (Exception) { return (400, "{\"error\":\"bad request\"}"); }
+            catch (Exception) { return BadRequest; }
         }
 
         static void Main(string[] args)
